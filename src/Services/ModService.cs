@@ -481,6 +481,7 @@ public sealed class ModService
 
         // Release finished payloads immediately. Keeping ZIPs/extracted copies
         // in .CyvoRixTemp can look like tens of GB of "missing" disk.
+        var archiveBytes = new FileInfo(archive).Length;
         try { File.Delete(archive); } catch { /* best-effort cleanup */ }
         try { if (Directory.Exists(extractRoot)) Directory.Delete(extractRoot, true); }
         catch { /* best-effort cleanup; app still works without Temp entries */ }
@@ -488,7 +489,7 @@ public sealed class ModService
         progress?.Report(new DownloadProgressInfo
         {
             ModName = mod.Name,
-            DownloadedBytes = knownTotalSize ?? expectedSize ?? new FileInfo(destination).Length,
+            DownloadedBytes = knownTotalSize ?? expectedSize ?? archiveBytes,
             TotalBytes = knownTotalSize ?? expectedSize,
             Percent = 100,
             BytesPerSecond = 0,

@@ -126,6 +126,20 @@ public sealed class ModServiceTests : IDisposable
     }
 
     [Fact]
+    public async Task DownloadAndInstall_WithUnknownSizeInstallsWithoutThrowing()
+    {
+        var zip = Zip("");
+        using var server = new TestServer(Serve(zip, chunked: true));
+        var progress = new Recorder();
+
+        await _service.DownloadAndInstallAsync(_game, Mod(server.Url), progress, default);
+
+        Assert.True(_service.Verify(_game, Mod(server.Url)).Installed);
+        Assert.Equal("Installed", progress.Reports.Last().State);
+        Assert.Equal(zip.Length, progress.Reports.Last().DownloadedBytes);
+    }
+
+    [Fact]
     public async Task DownloadAndInstall_ResumesPartialFileWithRange()
     {
         var zip = Zip("");
@@ -223,7 +237,7 @@ public sealed class ModServiceTests : IDisposable
     /// Answers GET with the body, honouring "bytes=N-" and "bytes=0-0" ranges unless told not to,
     /// and HEAD with the body's length.
     /// </summary>
-    private static Func<HttpListenerContext, Task> Serve(byte[] body, bool honourRange = true)
+    private static Func<HttpListenerContext, Task> Serve(byte[] body, bool honourRange = true, bool chunked = false)
         => async context =>
         {
             var response = context.Response;
@@ -238,7 +252,8 @@ public sealed class ModServiceTests : IDisposable
                 response.StatusCode = 206;
                 response.Headers["Content-Range"] = $"bytes {start}-{end}/{body.Length}";
             }
-            response.ContentLength64 = end - start + 1;
+            if (chunked) response.SendChunked = true;
+            else response.ContentLength64 = end - start + 1;
             if (context.Request.HttpMethod != "HEAD")
                 await response.OutputStream.WriteAsync(body.AsMemory(start, end - start + 1));
         };
