@@ -584,7 +584,7 @@ public sealed class ModService
     /// Divides by 1024 until the value is below 1024 or TB is reached; for example 1536 becomes
     /// "1.5 KB".
     /// </summary>
-    private static string FormatBytes(long bytes)
+    internal static string FormatBytes(long bytes)
     {
         string[] units = ["B", "KB", "MB", "GB", "TB"];
         double value = bytes;

@@ -40,6 +40,15 @@ public sealed class ModServiceTests : IDisposable
         => new() { Name = "C", Folder = folder, DownloadUrl = url, Size = size, Sha256 = sha256 };
 
     [Fact]
+    public void Catalog_ReadsIntoModEntries()
+    {
+        var catalog = System.Text.Json.JsonSerializer.Deserialize<List<ModEntry>>(
+            File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "mods.json")));
+        Assert.NotEmpty(catalog!);
+        Assert.All(catalog!, mod => Assert.All([mod.Name, mod.Folder, mod.DownloadUrl], Assert.NotEmpty));
+    }
+
+    [Fact]
     public void Verify_FindsModWithPboInResource()
     {
         MakeMod(Resource("@C"));
