@@ -148,27 +148,18 @@ public sealed class ModServiceTests : IDisposable
         Assert.Equal(zip.Length, progress.Reports.Last().DownloadedBytes);
     }
 
-    [Fact]
-    public async Task DownloadAndInstall_ResumesPartialFileWithRange()
+    /// <summary>
+    /// A 206 answer is appended to the partial file; a server that ignores Range (200) restarts it.
+    /// </summary>
+    [Theory]
+    [InlineData(true)]
+    [InlineData(false)]
+    public async Task DownloadAndInstall_ContinuesPartialFileWithRange(bool serverHonoursRange)
     {
         var zip = Zip("");
         Directory.CreateDirectory(Path.GetDirectoryName(PartFile("@C"))!);
-        File.WriteAllBytes(PartFile("@C"), zip[..1000]);
-        using var server = new TestServer(Serve(zip));
-
-        await _service.DownloadAndInstallAsync(_game, Mod(server.Url, zip.Length), null, default);
-
-        Assert.Equal(["GET bytes=1000-"], server.Requests);
-        Assert.True(_service.Verify(_game, Mod(server.Url)).Installed);
-    }
-
-    [Fact]
-    public async Task DownloadAndInstall_RestartsWhenServerIgnoresRange()
-    {
-        var zip = Zip("");
-        Directory.CreateDirectory(Path.GetDirectoryName(PartFile("@C"))!);
-        File.WriteAllBytes(PartFile("@C"), new byte[1000]);
-        using var server = new TestServer(Serve(zip, honourRange: false));
+        File.WriteAllBytes(PartFile("@C"), serverHonoursRange ? zip[..1000] : new byte[1000]);
+        using var server = new TestServer(Serve(zip, honourRange: serverHonoursRange));
 
         await _service.DownloadAndInstallAsync(_game, Mod(server.Url, zip.Length), null, default);
 
