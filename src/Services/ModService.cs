@@ -314,6 +314,8 @@ public sealed class ModService
                     // Set once any client has returned response headers, whether or not the status
                     // is a success.
                     plannedResume = true;
+                    // A Range past the end (416) cannot be resumed, so the file starts again.
+                    if (response.StatusCode == System.Net.HttpStatusCode.RequestedRangeNotSatisfiable) File.Delete(archive);
                     if (!response.IsSuccessStatusCode)
                         throw new HttpRequestException($"HTTP {(int)response.StatusCode} {response.ReasonPhrase}");
 
@@ -370,6 +372,8 @@ public sealed class ModService
                         if (read == 0)
                         {
                             await target.FlushAsync(token);
+                            // Closed first: Windows refuses the validation's read while a writer is open.
+                            await target.DisposeAsync();
                             var archiveLength = new FileInfo(archive).Length;
                             // A stream that ends short throws here, and the catch below retries
                             // with a Range starting from the file's new length.
@@ -456,7 +460,11 @@ public sealed class ModService
         {
             var actual = await ComputeSha256Async(archive, token);
             if (!actual.Equals(mod.Sha256, StringComparison.OrdinalIgnoreCase))
+            {
+                // The bad archive goes, so the next attempt downloads it again.
+                File.Delete(archive);
                 throw new InvalidDataException($"SHA256 mismatch for {mod.Name}.");
+            }
         }
 
         // Clearing old extraction output keeps files from an earlier run from being copied in with

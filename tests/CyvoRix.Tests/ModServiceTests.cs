@@ -167,6 +167,24 @@ public sealed class ModServiceTests : IDisposable
         Assert.True(_service.Verify(_game, Mod(server.Url)).Installed);
     }
 
+    /// <summary>
+    /// A whole archive left behind (the window closed while it was being extracted) asks for a Range
+    /// past its end; with no catalog size the 416 answer starts the file again.
+    /// </summary>
+    [Fact]
+    public async Task DownloadAndInstall_RestartsCompleteFileTheServerWillNotResume()
+    {
+        var zip = Zip("");
+        Directory.CreateDirectory(Path.GetDirectoryName(PartFile("@C"))!);
+        File.WriteAllBytes(PartFile("@C"), zip);
+        using var server = new TestServer(Serve(zip));
+
+        await _service.DownloadAndInstallAsync(_game, Mod(server.Url), null, default);
+
+        Assert.Equal([$"GET bytes={zip.Length}-", "GET"], server.Requests);
+        Assert.True(_service.Verify(_game, Mod(server.Url)).Installed);
+    }
+
     [Fact]
     public async Task DownloadAndInstall_RejectsSha256Mismatch()
     {
@@ -174,6 +192,7 @@ public sealed class ModServiceTests : IDisposable
         await Assert.ThrowsAsync<InvalidDataException>(
             () => _service.DownloadAndInstallAsync(_game, Mod(server.Url, sha256: new string('0', 64)), null, default));
         Assert.False(Directory.Exists(Resource("@C")));
+        Assert.False(File.Exists(PartFile("@C")));
     }
 
     [Fact]
@@ -234,8 +253,8 @@ public sealed class ModServiceTests : IDisposable
     }
 
     /// <summary>
-    /// Answers GET with the body, honouring "bytes=N-" and "bytes=0-0" ranges unless told not to,
-    /// and HEAD with the body's length.
+    /// Answers GET with the body, honouring "bytes=N-" and "bytes=0-0" ranges unless told not to
+    /// (416 for a start past the end), and HEAD with the body's length.
     /// </summary>
     private static Func<HttpListenerContext, Task> Serve(byte[] body, bool honourRange = true, bool chunked = false)
         => async context =>
@@ -249,6 +268,7 @@ public sealed class ModServiceTests : IDisposable
                 var bounds = range["bytes=".Length..].Split('-');
                 start = int.Parse(bounds[0]);
                 if (bounds[1].Length > 0) end = int.Parse(bounds[1]);
+                if (start >= body.Length) { response.StatusCode = 416; return; }
                 response.StatusCode = 206;
                 response.Headers["Content-Range"] = $"bytes {start}-{end}/{body.Length}";
             }
