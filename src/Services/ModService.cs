@@ -53,7 +53,7 @@ public sealed class ModService
                 // order. All other hosts resolve through DNS as usual.
                 if (context.DnsEndPoint.Host.Equals("dl.mods.example", StringComparison.OrdinalIgnoreCase))
                 {
-                    Exception? firstException = null;
+                    Exception? lastFixedAddressException = null;
                     foreach (var address in DownloadServerIps)
                     {
                         var socket = new System.Net.Sockets.Socket(
@@ -69,14 +69,14 @@ public sealed class ModService
                         }
                         catch (Exception exception)
                         {
-                            firstException = exception;
+                            lastFixedAddressException = exception;
                             socket.Dispose();
                         }
                     }
 
                     throw new HttpRequestException(
                         "Could not connect to the TorriRen download server public endpoints.",
-                        firstException);
+                        lastFixedAddressException);
                 }
 
                 var addresses = await System.Net.Dns.GetHostAddressesAsync(context.DnsEndPoint.Host, token);
