@@ -157,8 +157,7 @@ public sealed class ModService
                 using var response = await client.SendAsync(range, HttpCompletionOption.ResponseHeadersRead, token);
                 if (!response.IsSuccessStatusCode) continue;
 
-                var totalLength = response.Content.Headers.ContentRange?.Length;
-                if (totalLength is >= SuspiciouslySmallZipBytes and var totalSize) return totalSize;
+                if (response.Content.Headers.ContentRange?.Length is >= SuspiciouslySmallZipBytes and var totalSize) return totalSize;
             }
             catch (OperationCanceledException)
             {
